@@ -13,6 +13,8 @@
 //
 // This is a straightforward single-threaded LZW encoder: variable-width codes up
 // to 12 bits, and a clear code once the 4096-entry table is full.
+using System.IO;
+
 namespace nfo_viewer;
 
 /// <summary>

@@ -35,7 +35,7 @@ internal sealed record ArtDocument(
     /// <summary>How the text should be rasterized — 8- or 9-pixel cells from the font, aspect per the SAUCE ratio.</summary>
     public RasterOptions RasterOptions => new(Font,
         Sauce?.LetterSpacing == 9 ? 9 : 8,
-        bakeAspect: Sauce?.AspectRatio == SauceAspect.Legacy);
+        LegacyAspect: Sauce?.AspectRatio == SauceAspect.Legacy);
 
     /// <summary>True when the artwork is a raster image rather than cell art.</summary>
     public bool IsImage => Image != null;
@@ -166,7 +166,7 @@ internal static class ArtDocumentLoader
         };
 
         // Code-driven formats, and any text given a width override, go through the ANSI renderer at that width.
-        if (format != ArtFormat.PlainText || widthOverride != null)
+        if (format != ArtFormat.Plain || widthOverride != null)
         {
             // The same model serves as both the on-screen and the raster model.
             model = new AnsiDocumentRenderer().BuildModel(text, width, iceColors, mode, cancellationToken);

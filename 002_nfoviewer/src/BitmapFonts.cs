@@ -4,6 +4,7 @@
  * the same lazily built array, so the first access to All, Default, ByName or FromSauceName reads
  * every resource. A missing or too-short resource throws at that point.
  */
+using System.IO;
 using System.Reflection;
 
 namespace nfo_viewer;

@@ -8,11 +8,11 @@ using nfo_viewer.Images;
 namespace nfo_viewer;
 
 /// <summary>
-/// IsImage relies on enum order: Png and every ArtFormat value declared after it count as images.
+/// IsImage relies on enum order: C64Koala and every ArtFormat value declared after it count as images.
 /// </summary>
 internal static class ArtFormats
 {
-    public static bool IsImage(this ArtFormat format) => format >= ArtFormat.Png;
+    public static bool IsImage(this ArtFormat format) => format >= ArtFormat.C64Koala;
 }
 
 /// <summary>

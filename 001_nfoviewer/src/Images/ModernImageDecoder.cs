@@ -50,7 +50,7 @@ internal static class ModernImageDecoder
         // Straight (non-premultiplied) packing, so each channel scales by alpha/255.
         Flatten(buffer);
 
-        return new RasterImage(buffer, 1.0, Describe(decoder, extension));
+        return new RasterImage(buffer, 1.0, Describe(decoder, extension), 0);
     }
 
     /// <summary>Source-over against black.</summary>

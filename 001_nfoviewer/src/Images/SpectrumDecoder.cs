@@ -60,7 +60,7 @@ internal static class SpectrumDecoder
             }
         }
 
-        return new RasterImage(buffer, Aspect, "ZX Spectrum screen", ShowMask: 0b1111, Palettes.Spectrum);
+        return new RasterImage(buffer, Aspect, "ZX Spectrum screen", ColorCount: 15, Palettes.Spectrum);
     }
 
     /// <summary>

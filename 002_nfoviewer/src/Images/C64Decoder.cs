@@ -154,7 +154,7 @@ internal static class C64Decoder {
             }
         }
 
-        return new RasterImage(pixels, Aspect, layout.Name, ColourCount: 16, Palettes.Vic2);
+        return new RasterImage(pixels, Aspect, layout.Name, ColorCount: 16, Palettes.Vic2);
     }
 
     // Hires VIC-II: one bit per pixel — set pixels take the cell's foreground (screen high
