@@ -1142,6 +1142,7 @@ namespace nfo_viewer
                 UpdateStatus(Localization.Get("StatusImageCopied"));
             }
             catch (AnsiImageExporter.TooLargeException) { UpdateStatus(Localization.Get("StatusImageTooLarge")); }
+            catch (PixelRasterizer.TooLargeException) { UpdateStatus(Localization.Get("StatusImageTooLarge")); }
             catch (Exception ex) { UpdateStatus(Localization.Format("StatusClipboardFail", ex.Message)); }
         }
 
