@@ -205,9 +205,10 @@ internal static class AnsiFlowDocument
             NavigateUri = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri : null,
             ToolTip = url,
             Cursor = Cursors.Hand,
-            // Keep the text's own color and no underline; only the pointer goes hand.
+            // Keep the text's own color and no underline; only the pointer goes hand. Without the
+            // theme's link style, runs with no color of their own take the document's.
             TextDecorations = null,
-            Foreground = null
+            OverridesDefaultStyle = true
         };
         link.Click += (_, _) => LinkActivated?.Invoke(url);
         return link;

@@ -157,7 +157,7 @@ internal static class GifExporter
         for (int guard = 0; !replay.IsFinished && frames < MaxFrames && guard++ < MaxFrames - 1; )
         {
             double cells = cellsPerDelay + carried;
-            int budget = Math.Max(1, (int)cells);   // at least one cell per frame
+            int budget = (int)cells;   // below one cell, the frame advances nothing and is held
             carried = cells - budget;
 
             replay.Advance(budget, cancellationToken);
@@ -193,7 +193,7 @@ internal static class GifExporter
             // Every screen row is redrawn from the snapshot, so this final frame covers the whole
             // screen.
             PixelRasterizer.RenderRows(replay.Snapshot(), 0, screenRows, capture, buffer, default);
-            AddRows(0, screenRows, frameDelay);
+            AddRows(0, screenRows, frameDelay + held);
             frames++;
         }
 

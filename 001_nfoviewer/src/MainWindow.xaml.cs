@@ -2768,8 +2768,11 @@ namespace nfo_viewer
             // With no term the status is blank; otherwise it shows the 1-based index and total, or
             // the no-match text.
             if (string.IsNullOrEmpty(_currentSearchTerm)) { SearchStatus.Text = string.Empty; return; }
-            if (_searchHits.Count == 0) SearchStatus.Text = Localization.Get("SearchNoMatch");
-            else SearchStatus.Text = $"{_currentHitIndex + 1} / {_searchHits.Count}";
+            // The pixel view counts its own hits.
+            bool pixels = _viewMode == ViewMode.Pixels;
+            int count = pixels ? _pixelHits.Count : _searchHits.Count;
+            if (count == 0) SearchStatus.Text = Localization.Get("SearchNoMatch");
+            else SearchStatus.Text = $"{(pixels ? _pixelHitIndex : _currentHitIndex) + 1} / {count}";
         }
 
         /// <summary>

@@ -211,7 +211,7 @@ internal static class PetsciiDecoder
 
     /// <summary>
     /// The readable character for a screen code, for the plain-text copy; <paramref name="shifted"/>
-    /// turns the letters to lower case.
+    /// turns the letters to lower case and reads screen codes 65 to 90 as capitals.
     /// </summary>
     private static char Readable(int screen, bool shifted) => screen switch
     {
@@ -223,6 +223,7 @@ internal static class PetsciiDecoder
         30 => '↑',
         31 => '←',
         >= 32 and <= 63 => (char)screen, // space, punctuation and digits match ASCII
+        >= 65 and <= 90 when shifted => (char)(0x41 + screen - 65), // the lower-case set's capitals
         _ => ' '
     };
 }

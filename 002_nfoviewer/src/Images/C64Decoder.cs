@@ -40,7 +40,7 @@ internal static class C64Decoder {
         new(ArtFormat.C64ArtStudio,    "Art Studio (C64)",              9009,  8192, 2, 8002,    -1,    -1, false),
         new(ArtFormat.C64Doodle,       "Doodle (C64)",                  9218,  7168, 1026, 2,    -1,    -1, false),
         new(ArtFormat.C64Doodle,       "Doodle (C64)",                  9218, 23552, 1026, 2,    -1,    -1, false),
-        new(ArtFormat.C64AdvancedArtStudio, "Advanced Art Studio (C64)", 10018, 8192, 2, 8002, 9018, 9002, true),
+        new(ArtFormat.C64AdvancedArtStudio, "Advanced Art Studio (C64)", 10018, 8192, 2, 8002, 9018, 9003, true),
         new(ArtFormat.C64Fli,          "FLI (C64)",                    17474, 15104, 9474, 1282, 258,  -1,  true, 8, 1024)
     ];
 

@@ -65,7 +65,8 @@ internal static class IlbmDecoder
                 break;              // everything the picture needs precedes the body
             // An odd size skips one pad byte: a 7-byte chunk at 12 puts the next chunk at 12 + 8 +
             // 7 + 1 = 28.
-            offset = data + size + (size & 1);  // chunks are word-aligned
+            // A size reaching past the end stops at the end instead of wrapping the offset.
+            offset = (int)Math.Min(bytes.Length, (long)data + size + (size & 1));  // chunks are word-aligned
         }
 
         if (header is null)
@@ -228,9 +229,9 @@ internal static class IlbmDecoder
             for (int x = 0; x < width; x++)
             {
                 int index = indices[row + x];
-                // Plane p is bit p, so planes 0–7 form blue, 8–15 green and 16–23 red.
+                // Plane p is bit p, so planes 0–7 form red, 8–15 green and 16–23 blue.
                 if (direct)
-                    pixels[row + x] = (uint)(0xFF000000 | (index & 0xFFFFFF));
+                    pixels[row + x] = 0xFF000000u | (uint)(index & 0xFF) << 16 | (uint)(index & 0xFF00) | (uint)(index >> 16 & 0xFF);
                 else if (!ham)
                     pixels[row + x] = palette[index & (palette.Length - 1)];
                 else

@@ -148,16 +148,16 @@ public class ArtDocumentLoaderTests
     }
 
     /// <summary>
-    /// Red, 'A', reverse on, 'B', reverse off, RETURN, the lower-case set, 'A': the cells hold
-    /// C64 screen codes (reverse adds 128, the second set 256) and draw in the C64 font, where a
-    /// reversed glyph's blank top row comes out in the foreground.
+    /// Red, 'A', reverse on, 'B', reverse off, RETURN, the lower-case set, 'a', 'A': the cells
+    /// hold C64 screen codes (reverse adds 128, the second set 256) and draw in the C64 font, where
+    /// a reversed glyph's blank top row comes out in the foreground.
     /// </summary>
     [Fact]
     public void Decode_Petscii_ColoursReverseAndFont()
     {
-        var document = TestArt.Decode([0x1C, 0x41, 0x12, 0x42, 0x92, 0x0D, 0x0E, 0x41], ".seq");
+        var document = TestArt.Decode([0x1C, 0x41, 0x12, 0x42, 0x92, 0x0D, 0x0E, 0x41, 0xC1], ".seq");
 
-        Assert.Equal(["AB", "a"], document.PlainLines);
+        Assert.Equal(["AB", "aA"], document.PlainLines);
         Assert.Equal(BitmapFonts.C64Name, document.Font.Name);
         var model = document.RasterModel!;
         Assert.Equal(((char)1, (char)0x82, (char)257),
@@ -247,6 +247,23 @@ public class ArtDocumentLoaderTests
     }
 
     /// <summary>
+    /// Advanced Art Studio keeps the border colour at 9002 and the background at 9003, so an
+    /// empty bitmap paints in the background colour.
+    /// </summary>
+    [Fact]
+    public void Decode_C64AdvancedArtStudio_BackgroundAfterBorder()
+    {
+        var bytes = new byte[10018];
+        bytes[1] = 0x20;
+        bytes[9002] = 0x02;
+        bytes[9003] = 0x06;
+
+        var document = TestArt.Decode(bytes, ".ocp");
+
+        Assert.Equal((ArtFormat.C64AdvancedArtStudio, 0xFF352879u), (document.Format, TestArt.Pixel(document.Image!.Pixels, 0, 0)));
+    }
+
+    /// <summary>
     /// Amica Paint packs with 0xC2, count, value and ends on a zero count. Runs of 255 and 94
     /// zeros fill the rest of the bitmap, so the next literal lands on the first screen byte.
     /// </summary>
@@ -311,6 +328,22 @@ public class ArtDocumentLoaderTests
 
         Assert.Contains("HAM6", image.FormatName);
         Assert.Equal([0xFF0000FF, 0xFFA000FF, 0xFFA0F0FF, Black], image.Pixels.Pixels[..4]);
+    }
+
+    /// <summary>
+    /// A deep ILBM holds red in planes 0 to 7, green in 8 to 15 and blue in 16 to 23: the top red
+    /// bit lights pixel 0 and the top blue bit pixel 1.
+    /// </summary>
+    [Fact]
+    public void Decode_Ilbm24Planes_RedGreenBlue()
+    {
+        var body = new byte[48];
+        body[14] = 0x80;
+        body[46] = 0x40;
+
+        var image = TestArt.Decode(Ilbm(24, 0, Chunk("BODY", body)), ".iff").Image!;
+
+        Assert.Equal([0xFF800000, 0xFF000080, Black], image.Pixels.Pixels[..3]);
     }
 
     /// <summary>
