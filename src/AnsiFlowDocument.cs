@@ -114,7 +114,7 @@ internal static class AnsiFlowDocument
         // Ranges are found on the concatenated row text, so their offsets are row positions and a
         // single range may span several segments.
         var found = !links
-            ? (IReadOnlyList<LinkRange>)Array.Empty<LinkRange>()
+            ? Array.Empty<LinkRange>()
             : LinkDetector.Find(string.Concat(segments.Select(s => s.Text)));
 
         // The common case, and all of links off: no regions means no grouping

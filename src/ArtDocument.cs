@@ -8,7 +8,6 @@
  * so members test Image before touching the model.
  */
 using System.IO;
-using nfo_viewer.Images;
 
 namespace nfo_viewer;
 
@@ -45,7 +44,7 @@ internal sealed record ArtDocument(
 
     /// <summary>Width ÷ height as the artwork wants to be shown — for text 1.35 with a legacy SAUCE aspect and 1
     /// otherwise; for images the image's own pixel aspect.</summary>
-    public double DisplayAspect => Image?.PixelAspect ?? (Sauce?.AspectRatio == SauceAspect.Legacy ? 1.35 : 1);
+    public double DisplayAspect => Image?.PixelAspect ?? (Sauce?.AspectRatio == SauceAspect.Legacy ? RasterOptions.LegacyAspectFactor : 1);
 
     /// <summary>The artwork as a pixel buffer. For image artwork the decoded raster (stretched
     /// by the aspect ratio, when asked); for cell art the model rasterized with <paramref name="options" />.</summary>
@@ -183,7 +182,7 @@ internal static class ArtDocumentLoader
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // Reading stops at 10,000 lines and the document is marked truncated.
-                if (plainLines.Count == 10000)
+                if (plainLines.Count == AnsiDocumentRenderer.MaxRows)
                 {
                     plainTruncated = true;
                     break;
@@ -201,7 +200,7 @@ internal static class ArtDocumentLoader
         // uncapped width: an 800-character line renders at 500 but reports 800.
         var emptyW = Math.Max(1, plainLines.Max(l => l.Length));
         model = new AnsiDocumentRenderer().BuildModel(
-            string.Join('\n', plainLines), Math.Min(emptyW, 500), iceColors, mode, cancellationToken);
+            string.Join('\n', plainLines), Math.Min(emptyW, AnsiDocumentRenderer.MaxWidth), iceColors, mode, cancellationToken);
 
         // Ansi is null here, so plain text has only a raster model; Truncated merges the line cap
         // with the renderer's own truncation.

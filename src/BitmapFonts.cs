@@ -5,7 +5,6 @@
  * every resource. A missing or too-short resource throws at that point.
  */
 using System.IO;
-using System.Reflection;
 
 namespace nfo_viewer;
 

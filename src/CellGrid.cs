@@ -29,7 +29,7 @@ internal sealed class CellGrid
     public CellGrid(int width)
     {
         // Widths are forced into 1..500, e.g. 0 becomes 1 and 800 becomes 500.
-        Width = Math.Clamp(width, 1, 500);
+        Width = Math.Clamp(width, 1, AnsiDocumentRenderer.MaxWidth);
     }
 
     public int Width { get; }
@@ -44,7 +44,7 @@ internal sealed class CellGrid
             return;
         }
         // Rows 0..9999 are kept; anything further down only marks the grid as truncated.
-        if (row >= 10000)
+        if (row >= AnsiDocumentRenderer.MaxRows)
         {
             Truncated = true;
             return;

@@ -41,7 +41,7 @@ internal sealed record FileViewSettings
     {
         Font = Font ?? string.Empty,
         Encoding = Enum.IsDefined(Encoding) ? Encoding : default,
-        Width = Width is >= 1 and <= 500 ? Width : null,
+        Width = Width is >= 1 and <= AnsiDocumentRenderer.MaxWidth ? Width : null,
         ZoomIndex = Math.Clamp(ZoomIndex, 0, 4),
         FontSize = double.IsFinite(FontSize) ? Math.Clamp(FontSize, 8, 36) : 14,
         PixelRow = Positive(PixelRow),

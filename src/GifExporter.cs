@@ -69,13 +69,13 @@ internal static class GifExporter
         int artworkHeight = cellHeight * Math.Max(1, flood.PlaybackRows);
 
         // GIF pixels are square, so the legacy aspect is stored as stretched frames.
-        int displayHeight = options.LegacyAspect ? (int)Math.Round(artworkHeight * 1.35) : artworkHeight;
+        int displayHeight = options.LegacyAspect ? (int)Math.Round(artworkHeight * RasterOptions.LegacyAspectFactor) : artworkHeight;
 
         // Refuse screens too large to hold in memory or to fit a GIF's 16-bit height.
         long worstFrame = (long)artwork.Width * displayHeight;
         // worstFrame is computed in long, so a wide and tall screen cannot overflow before the
         // comparison.
-        if (worstFrame > 40_000_000 || displayHeight > 0xFFFF)
+        if (worstFrame > PixelRasterizer.MaxPixels || displayHeight > 0xFFFF)
             throw new PixelRasterizer.TooLargeException(worstFrame);
 
         // buffer holds the artwork at capture scale and receives every row rendered during the
@@ -109,12 +109,12 @@ internal static class GifExporter
                 // Example with 16-pixel cells and rows [2, 3): artwork pixels 32 to 47 become
                 // display rows 44 (ceil 43.2) up to 65 (ceil 64.8), exclusive. Each display row y
                 // copies artwork row (int)(y / 1.35), which runs from 32 through 47.
-                dy = Math.Min(display.Height, (int)Math.Ceiling(dy * 1.35));
-                end = Math.Min(display.Height, (int)Math.Ceiling(end * 1.35));
+                dy = Math.Min(display.Height, (int)Math.Ceiling(dy * RasterOptions.LegacyAspectFactor));
+                end = Math.Min(display.Height, (int)Math.Ceiling(end * RasterOptions.LegacyAspectFactor));
                 for (int y = dy; y < end; y++)
                 {
                     // Math.Min keeps the source row inside the buffer near the bottom edge.
-                    int source = Math.Min(buffer.Height - 1, (int)(y / 1.35));
+                    int source = Math.Min(buffer.Height - 1, (int)(y / RasterOptions.LegacyAspectFactor));
                     Array.Copy(buffer.Pixels, source * buffer.Width, display.Pixels, y * display.Width, display.Width);
                 }
             }
@@ -146,7 +146,7 @@ internal static class GifExporter
         // One text character is ten bits, so each frame advances baud / 10 / Fps
         // cells. The fraction the cast truncates away is carried forward, so slow
         // rates keep their pace.
-        double cellsPerDelay = (double)baud / 10.0 / Fps;
+        double cellsPerDelay = baud / 10.0 / Fps;
         // carried holds the fraction of a cell not yet spent. At 2000 baud the rate is 13.33 cells
         // per frame, so three frames advance 13, 13 and 14 cells, 40 in all.
         double carried = 0;

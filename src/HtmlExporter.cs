@@ -14,8 +14,6 @@ namespace nfo_viewer;
 
 internal static class HtmlExporter
 {
-    private const string FontStack = "\"Px437 IBM VGA 9x16\",\"Perfect DOS VGA 437\",\"Cascadia Mono\",Consolas,\"Lucida Console\",monospace";
-
     /// <summary>
     /// Every span sets its own colour, so the black page background only shows where a piece has no
     /// background of its own.

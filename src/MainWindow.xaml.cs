@@ -1026,7 +1026,7 @@ namespace nfo_viewer
             if (!string.IsNullOrEmpty(_encodingName))
                 parts.Add(_encodingName);
             if (_truncated)
-                parts.Add("⚠ " + Localization.Format("MetricsTruncated", 10000));
+                parts.Add("⚠ " + Localization.Format("MetricsTruncated", AnsiDocumentRenderer.MaxRows));
 
             MetricsText.Text = string.Join("  •  ", parts);
             MetricsText.ToolTip = Localization.Get("TooltipMetrics");
@@ -1444,7 +1444,7 @@ namespace nfo_viewer
 
                 UpdateMetricsText();
                 UpdateStatus(document.Truncated
-                    ? Localization.Format("StatusLoadedTruncated", source.DisplayName, 10000)
+                    ? Localization.Format("StatusLoadedTruncated", source.DisplayName, AnsiDocumentRenderer.MaxRows)
                     : Localization.Format("StatusLoaded", source.DisplayName));
 
                 // For an archive entry the archive path is stored, so the recent list reopens the
@@ -1468,7 +1468,7 @@ namespace nfo_viewer
             catch (ArtSource.TooManyEntriesException)
             {
                 if (sequence == _loadSequence)
-                    UpdateStatus(Localization.Format("StatusArchiveEntryLimit", 10000));
+                    UpdateStatus(Localization.Format("StatusArchiveEntryLimit", ArtSource.MaxArchiveEntries));
             }
             catch (Exception ex)
             {
@@ -1626,7 +1626,7 @@ namespace nfo_viewer
         private bool IsImageDocument => _document?.IsImage ?? false;
 
         /// <summary>The image's own pixel aspect, else the 1:1.35 legacy DOS ratio when enabled.</summary>
-        private double DisplayAspect() => _document?.Image?.PixelAspect ?? (EffectiveLegacyAspect() ? 1.35 : 1d);
+        private double DisplayAspect() => _document?.Image?.PixelAspect ?? (EffectiveLegacyAspect() ? RasterOptions.LegacyAspectFactor : 1d);
 
         /// <summary>Size of one scroll unit: one character cell, or one image pixel.</summary>
         private (double Width, double Height) ScrollUnit()
@@ -2038,7 +2038,7 @@ namespace nfo_viewer
         {
             // Scroll behind the writing cursor when it approaches the bottom of the viewport.
             RasterOptions options = CurrentRasterOptions(false);
-            double zoom = PixelZoom * (EffectiveLegacyAspect() ? 1.35 : 1);
+            double zoom = PixelZoom * (EffectiveLegacyAspect() ? RasterOptions.LegacyAspectFactor : 1);
             // The view follows the cursor once it passes 80 % of the viewport. With 16-pixel
             // cells, zoom 1, cursor row 39 and a 500-pixel viewport at offset 0, the bottom is
             // 640, above 400, so it scrolls to 240.
@@ -2261,7 +2261,7 @@ namespace nfo_viewer
             {
                 // Only whole numbers from 1 to 500 close the dialog; other input turns the border
                 // orange-red and is selected for retyping.
-                if (int.TryParse(input.Text, out int n) && n >= 1 && n <= GalleryMaxFiles)
+                if (int.TryParse(input.Text, out int n) && n >= 1 && n <= AnsiDocumentRenderer.MaxWidth)
                 {
                     result = n;
                     dialog.DialogResult = true;
@@ -2419,7 +2419,7 @@ namespace nfo_viewer
 
             // The null tag marks automatic font choice, which clears the override so SAUCE or the
             // embedded font decides.
-            var auto = new MenuItem { Tag = (BitmapFont)null };
+            var auto = new MenuItem { Tag = null };
             auto.Click += (_, _) => { _fontOverride = null; PixelOptionsChanged(); };
             FontMenu.Items.Add(auto);
             FontMenu.Items.Add(new Separator());

@@ -118,7 +118,7 @@ internal static class PetsciiDecoder
                 row++;
             }
             // Decoding stops at the same row limit CellGrid keeps.
-            if (row >= 10000)
+            if (row >= AnsiDocumentRenderer.MaxRows)
             {
                 break;
             }

@@ -2,10 +2,6 @@
  * Declares the option enums for text art: the escape dialect to render, the character encoding
  * with an automatic choice, and the SAUCE aspect hint.
  */
-using System.Runtime.CompilerServices;
-using System.Windows;
-using nfo_viewer.Images;
-
 namespace nfo_viewer;
 
 /// <summary>Rendering mode for text art.</summary>

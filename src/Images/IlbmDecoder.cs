@@ -78,7 +78,7 @@ internal static class IlbmDecoder
         int height = Math.Max(1, header.Height);
         // Checked before any pixel buffer is allocated; the product is taken in long so that two
         // 16-bit sizes cannot overflow.
-        if ((long)width * height > 40_000_000)
+        if ((long)width * height > PixelRasterizer.MaxPixels)
             throw new PixelRasterizer.TooLargeException((long)width * height);
 
         // Other plane counts ignore these CAMG bits, and half-brite yields to HAM.
