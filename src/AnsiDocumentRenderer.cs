@@ -225,12 +225,12 @@ internal sealed class AnsiDocumentRenderer
         while (col < _width)
         {
             int start = col;
-            Cell ch = row[col];
+            Cell first = row[col];
             col++;
-            while (col < _width && SameAttrs(row[col], ch)) col++;
+            while (col < _width && SameAttrs(row[col], first)) col++;
             var sb = new StringBuilder(col - start);
             for (int j = start; j < col; j++) sb.Append(row[j].Ch);
-            segments.Add(new AnsiSegment(sb.ToString(), ch.Fg, ch.Bg, ch.HasBg));
+            segments.Add(new AnsiSegment(sb.ToString(), first.Fg, first.Bg, first.HasBg));
         }
 
         return [.. segments];
@@ -526,7 +526,7 @@ internal sealed class AnsiDocumentRenderer
         // Bold brightens only palette indices 0-7 (SGR 1;31 turns index 1 into 9). Direct
         // 256-colour and true-colour values (index -1) are left unchanged.
         var fg = _fgIndex >= 0 ? VgaPalette[_bold && _fgIndex < 8 ? _fgIndex + 8 : _fgIndex] : _fgDirect;
-        bool bg = _hasBg;
+        bool hasBg = _hasBg;
         // With iCE colours, blink selects the bright background instead. Background 4 plus blink
         // gives palette entry 12.
         var bgArgb = _bgIndex >= 0
@@ -534,8 +534,8 @@ internal sealed class AnsiDocumentRenderer
             : _bgDirect;
         // Reverse swaps the two colours and forces HasBg, so the swapped-in background is always
         // drawn.
-        if (_reverse) (fg, bgArgb, bg) = (bgArgb, fg, true);
-        return new Cell { Ch = ch, Fg = fg, Bg = bgArgb, HasBg = bg };
+        if (_reverse) (fg, bgArgb, hasBg) = (bgArgb, fg, true);
+        return new Cell { Ch = ch, Fg = fg, Bg = bgArgb, HasBg = hasBg };
     }
 
     private void EnsureRow(int row)

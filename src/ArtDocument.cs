@@ -130,7 +130,7 @@ internal static class ArtDocumentLoader
                 model = TundraDecoder.Decode(content, width, cancellationToken);
                 break;
             case ArtFormat.BinaryText:
-                model = BinaryTextDecoder.Decode(content, widthOverride ?? sauce?.RenderWidth ?? 160, iceColors, cancellationToken);
+                model = BinaryTextDecoder.Decode(content, widthOverride ?? sauce?.RenderWidth ?? BinaryTextDecoder.DefaultWidth, iceColors, cancellationToken);
                 break;
         }
 
@@ -198,14 +198,14 @@ internal static class ArtDocumentLoader
 
         // The model is built at the longest line's width, capped at 500, while Columns reports the
         // uncapped width: an 800-character line renders at 500 but reports 800.
-        var emptyW = Math.Max(1, plainLines.Max(l => l.Length));
+        var longestWidth = Math.Max(1, plainLines.Max(l => l.Length));
         model = new AnsiDocumentRenderer().BuildModel(
-            string.Join('\n', plainLines), Math.Min(emptyW, AnsiDocumentRenderer.MaxWidth), iceColors, mode, cancellationToken);
+            string.Join('\n', plainLines), Math.Min(longestWidth, AnsiDocumentRenderer.MaxWidth), iceColors, mode, cancellationToken);
 
         // Ansi is null here, so plain text has only a raster model; Truncated merges the line cap
         // with the renderer's own truncation.
         return new ArtDocument(null, model, plainLines.ToArray(), sauce, decodeResult.EncodingName, bytes.Length,
-            emptyW, plainLines.Count, plainTruncated || model.Truncated, text, mode, null, format);
+            longestWidth, plainLines.Count, plainTruncated || model.Truncated, text, mode, null, format);
     }
 
     private static ArtDocument DecodePetscii(byte[] content, long fileSize, SauceRecord? sauce, CancellationToken cancellationToken)
@@ -214,7 +214,7 @@ internal static class ArtDocumentLoader
         // renderer.
         var result = PetsciiDecoder.Decode(content, cancellationToken);
         // PETSCII artwork is drawn in the C64 PETSCII font.
-        var font = BitmapFonts.ByName("C64 PETSCII")!;
+        var font = BitmapFonts.ByName(BitmapFonts.C64Name)!;
         return new ArtDocument(null, result.Model, result.PlainLines, sauce, "PETSCII", fileSize,
             result.Model.Width, result.Model.RowCount, result.Model.Truncated, null,
             RenderMode.Ansi, font, ArtFormat.Petscii);

@@ -36,7 +36,7 @@ internal static class PetsciiDecoder
         // Held as a palette index and masked to 0..15 when drawn.
         int foreground = DefaultForeground;
         bool reverse = false;
-        bool graphics = false;
+        bool lowerCase = false;
         int column = 0;
         int row = 0;
 
@@ -44,11 +44,11 @@ internal static class PetsciiDecoder
         // source bytes around them.
         var text = new List<StringBuilder> { new() };
 
-        foreach (byte chunk in bytes)
+        foreach (byte code in bytes)
         {
             // Checked once per byte, so a long file can be abandoned between any two bytes.
             cancellationToken.ThrowIfCancellationRequested();
-            switch (chunk)
+            switch (code)
             {
                 case 0x08 or 0x09:
                     continue;
@@ -64,10 +64,10 @@ internal static class PetsciiDecoder
                     reverse = false;
                     continue;
                 case 0x0E:
-                    graphics = true;
+                    lowerCase = true;
                     continue;
                 case 0x8E:
-                    graphics = false;
+                    lowerCase = false;
                     continue;
                 // Home and clear both just move the cursor to 0,0; cells already drawn stay in the
                 // grid and text until later output overwrites them.
@@ -93,7 +93,7 @@ internal static class PetsciiDecoder
                     continue;
             }
 
-            if (ColourOf(chunk) is { } colour)
+            if (ColourOf(code) is { } colour)
             {
                 foreground = colour;
                 continue;
@@ -102,13 +102,13 @@ internal static class PetsciiDecoder
             // Example: 0x41 gives screen code 1. With reverse on, that becomes 0x81, and with the
             // second set on the glyph is 0x81 + 256 = 385. BitmapFont draws that only if the C64
             // font has that many glyphs, else '?'.
-            int screen = ToScreenCode(chunk);
+            int screen = ToScreenCode(code);
             // Reverse video is the other half of the character ROM: the screen code XOR 128.
             if (reverse)
             {
                 screen ^= 0x80;
             }
-            int glyph = screen + (graphics ? 256 : 0); // second set of the ROM (lower case)
+            int glyph = screen + (lowerCase ? 256 : 0); // second set of the ROM (lower case)
 
             // Wrapping is deferred: after a 40th character the column is 40, and a RETURN then
             // moves down one row, not two.
@@ -127,7 +127,7 @@ internal static class PetsciiDecoder
             // and every drawn cell paints its background.
             grid.Put(row, column, (char)glyph, Palettes.Vic2[foreground & 0x0F], background, true);
             // Reverse is masked off for the text, so screen code 0x81 reads as 'A'.
-            Write(text, column, row, Readable(screen & 0x7F, graphics));
+            Write(text, column, row, Readable(screen & 0x7F, lowerCase));
             column++;
         }
 

@@ -156,10 +156,9 @@ namespace nfo_viewer
                 }
 
                 // Any other byte is a character drawn in the current colours.
-                byte drawn = code;
                 // Codes 3 and 5 have no case of their own, so they are drawn as characters too.
                 at++;
-                grid.Put(row, col, Cp437Map.ToChar(drawn), foreground, background, true);
+                grid.Put(row, col, Cp437Map.ToChar(code), foreground, background, true);
                 col++;
             }
 
@@ -177,7 +176,7 @@ namespace nfo_viewer
             ((uint)bytes[offset] << 24) | ((uint)bytes[offset + 1] << 16) |
             ((uint)bytes[offset + 2] << 8) | bytes[offset + 3];
 
-        static int ClampRow(uint value) => (int)Math.Min(value, 10000u);
+        static int ClampRow(uint value) => (int)Math.Min(value, AnsiDocumentRenderer.MaxRows);
         /// <summary>
         /// uint.MaxValue &gt;&gt; 2 still fits in an int, so the cast stays positive; Decode then
         /// narrows the column further to width - 1.

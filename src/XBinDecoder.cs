@@ -126,8 +126,8 @@ namespace nfo_viewer
             {
                 // With the 512-character flag the font holds 512 glyphs, so twice the bytes are
                 // skipped. E.g. a 16-line font takes 4096 bytes, or 8192 with 512 characters.
-                int banks = (flags & Flag512Chars) != 0 ? 512 : 256;
-                int fontLength = banks * fontSize;
+                int glyphCount = (flags & Flag512Chars) != 0 ? 512 : 256;
+                int fontLength = glyphCount * fontSize;
                 if (at + fontLength > bytes.Length)
                     throw new InvalidDataException("XBin header declares a font the file does not contain.");
 

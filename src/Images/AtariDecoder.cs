@@ -200,7 +200,7 @@ namespace nfo_viewer.Images
                 int rowBase = y * mode.Width;
                 for (int x = 0; x < mode.Width; x++)
                 {
-                    int bit = 0;
+                    int colour = 0;
                     // Bit 7 of each byte is the leftmost of its eight pixels: x = 9 reads byte 1
                     // with mask 0x40.
                     int mask = 0x80 >> (x & 7);
@@ -209,11 +209,11 @@ namespace nfo_viewer.Images
                     {
                         // E.g. in low resolution, bits set in planes 0 and 2 give colour index 5.
                         if ((planeRow[plane][index] & mask) != 0)
-                            bit |= 1 << plane;
+                            colour |= 1 << plane;
                     }
                     // Every palette length is a power of two, so this mask keeps the index in
                     // range.
-                    buffer[rowBase + x] = palette[bit & (palette.Length - 1)];
+                    buffer[rowBase + x] = palette[colour & (palette.Length - 1)];
                 }
             }
 
@@ -225,12 +225,12 @@ namespace nfo_viewer.Images
         {
             for (int p = 0; p < mode.Planes; p++)
             {
-                byte[] source = planeRow[p];
+                byte[] row = planeRow[p];
                 if (planeMajor)
                 {
                     // each plane's row follows the previous plane's whole
                     for (int i = 0; i < mode.BytesPerPlaneRow; i++)
-                        source[i] = At(data, lineOffset + (p * mode.BytesPerPlaneRow) + i);
+                        row[i] = At(data, lineOffset + (p * mode.BytesPerPlaneRow) + i);
                 }
                 else
                 {
@@ -240,11 +240,11 @@ namespace nfo_viewer.Images
                         // resolution, plane p's bytes i and i + 1 therefore sit at i x 4 + p x 2:
                         // plane 1's first word is at bytes 2 and 3, its second at 10 and 11.
                         int word = lineOffset + (i * mode.Planes) + (p * 2);
-                        source[i] = At(data, word);
+                        row[i] = At(data, word);
                         // Every mode's plane row has an even byte count, so this guard always
                         // holds for the modes in the table.
                         if (i + 1 < mode.BytesPerPlaneRow)
-                            source[i + 1] = At(data, word + 1);
+                            row[i + 1] = At(data, word + 1);
                     }
                 }
             }

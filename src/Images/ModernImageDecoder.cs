@@ -34,8 +34,7 @@ internal static class ModernImageDecoder
         long pixels = (long)frame.PixelWidth * frame.PixelHeight;
         // The dimensions are multiplied as long values, so 100000 x 100000 gives 10^10 and is
         // refused, where an int product would wrap.
-        const long MaxPixels = 40_000_000;
-        if (pixels > MaxPixels)
+        if (pixels > PixelRasterizer.MaxPixels)
         {
             throw new PixelRasterizer.TooLargeException(pixels);
         }
