@@ -57,17 +57,17 @@ internal static class AnsiImageExporter
     {
         // With no options, the default bitmap font is used.
         options ??= new RasterOptions(BitmapFonts.Default);
-        PixelBuffer lease;
+        PixelBuffer pixels;
         try
         {
-            lease = PixelRasterizer.Render(model, options);
+            pixels = PixelRasterizer.Render(model, options);
         }
         catch (PixelRasterizer.TooLargeException exc)
         {
             throw new TooLargeException(exc.Pixels);
         }
 
-        return ToBitmap(lease);
+        return ToBitmap(pixels);
     }
 
     /// <summary>Wraps a painted buffer in a frozen 96 DPI bitmap.</summary>

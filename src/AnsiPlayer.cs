@@ -80,16 +80,16 @@ internal sealed class AnsiPlayer
         // The height comes from the rows argument, with a minimum of one row, not from the
         // renderer; rows past it are dropped in Repaint.
         var w = options.CellWidth * _width;
-        var h = options.CellHeight * System.Math.Max(1, rows);
+        var h = options.CellHeight * Math.Max(1, rows);
         if ((long)w * h > AnsiImageExporter.MaxPixels)
             throw new PixelRasterizer.TooLargeException((long)w * h);
 
         _buffer = new PixelBuffer(w, h);
         // 0xFF000000 is opaque black with alpha in the top byte; it is pushed once so the bitmap
         // starts as a blank screen.
-        System.Array.Fill(_buffer.Pixels, 0xFF000000u);
+        Array.Fill(_buffer.Pixels, 0xFF000000u);
         Bitmap = new WriteableBitmap(w, h, 96.0, 96.0, PixelFormats.Bgra32, null);
-        Bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, w, h), _buffer.Pixels, _buffer.Stride, 0);
+        Bitmap.WritePixels(new Int32Rect(0, 0, w, h), _buffer.Pixels, _buffer.Stride, 0);
 
         _carry = 0;
         IsActive = true;
@@ -158,25 +158,25 @@ internal sealed class AnsiPlayer
     /// Paints the dirty rows into the buffer and pushes them up as one
     /// contiguous region - the bitmap moves only what changed this tick.
     /// </summary>
-    private void Repaint((int First, int Last) dirty)
+    private void Repaint((int From, int To) dirty)
     {
-        if (_buffer == null || Bitmap == null || _options == null || dirty.Last <= dirty.First)
+        if (_buffer == null || Bitmap == null || _options == null || dirty.To <= dirty.From)
             return;
 
         var cellHeight = _options.CellHeight;
         var visibleRows = _buffer.Height / cellHeight;
         // Rows beyond the bitmap height or beyond what the renderer holds are skipped, so content
         // past the rows given to Start is tracked but never painted.
-        var last = System.Math.Min(dirty.Last, System.Math.Min(visibleRows, _renderer.RowCount));
-        if (last <= dirty.First) return;
+        var last = Math.Min(dirty.To, Math.Min(visibleRows, _renderer.RowCount));
+        if (last <= dirty.From) return;
 
-        for (var row = dirty.First; row < last; row++)
+        for (var row = dirty.From; row < last; row++)
             PixelRasterizer.RenderRow(_renderer.RowSegments(row), _width, row, _options, _buffer);
 
-        var y = dirty.First * cellHeight;
-        var height = (last - dirty.First) * cellHeight;
+        var y = dirty.From * cellHeight;
+        var height = (last - dirty.From) * cellHeight;
         // The rect selects the changed band within the buffer array, and (0, y) places it at the
         // same position in the bitmap.
-        Bitmap.WritePixels(new System.Windows.Int32Rect(0, y, _buffer.Width, height), _buffer.Pixels, _buffer.Stride, 0, y);
+        Bitmap.WritePixels(new Int32Rect(0, y, _buffer.Width, height), _buffer.Pixels, _buffer.Stride, 0, y);
     }
 }

@@ -38,7 +38,7 @@ internal sealed record ArtSource(string FilePath, string? EntryName = null)
     /// MaxFileBytes.
     /// </summary>
     public sealed class TooLargeException(long limit)
-        : IOException($"{Path.GetFileName(limit == MaxArchiveBytes ? "archive" : "file")} is larger than {limit / (1024 * 1024)} MB.")
+        : IOException($"{(limit == MaxArchiveBytes ? "archive" : "file")} is larger than {limit / (1024 * 1024)} MB.")
         { public long Limit { get; } = limit; }
 
     public sealed class TooManyEntriesException() : IOException;

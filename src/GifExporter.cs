@@ -161,8 +161,7 @@ internal static class GifExporter
             carried = cells - budget;
 
             replay.Advance(budget, cancellationToken);
-            var (f, t) = replay.TakeDirtyRows();
-            int from = f, to = t;
+            var (from, to) = replay.TakeDirtyRows();
             // Rows beyond the screen height or the renderer's row count are not drawn.
             to = Math.Min(to, Math.Min(screenRows, replay.RowCount));
 

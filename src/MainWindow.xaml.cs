@@ -43,8 +43,7 @@ namespace nfo_viewer
         /// </summary>
         private static readonly HashSet<string> SupportedExtensions = ArtSource.Extensions;
         /// <summary>
-        /// Caps the number of gallery entries. AskRenderWidth also uses it as the largest column
-        /// count a user may type.
+        /// Caps the number of gallery entries.
         /// </summary>
         private const int GalleryMaxFiles = 500;
         /// <summary>
@@ -249,8 +248,7 @@ namespace nfo_viewer
             InitializeComponent();
             // WPF walks the comma-separated family list and uses the first font that is installed,
             // so the viewer still works without the bitmap-style faces.
-            ContentRichTextBox.FontFamily = new FontFamily(
-                "Px437 IBM VGA 9x16, Perfect DOS VGA 437, Cascadia Mono, Consolas, Lucida Console");
+            ContentRichTextBox.FontFamily = new FontFamily(AnsiFlowDocument.PreferredFontStack);
 
             // Localization is initialised before the combo is synced and the labels are filled,
             // because both read the current language.
@@ -595,8 +593,6 @@ namespace nfo_viewer
             {
                 foreach (string path in recent)
                 {
-                    // Each item keeps its own copy of the path for its click handler.
-                    string captured = path;
                     // Underscores are doubled because a single underscore in a WPF header marks an
                     // access key and would be hidden.
                     var item = new MenuItem
@@ -604,7 +600,7 @@ namespace nfo_viewer
                         Header = Path.GetFileName(path).Replace("_", "__"),
                         ToolTip = path
                     };
-                    item.Click += async (_, _) => await LoadFileAsync(captured);
+                    item.Click += async (_, _) => await LoadFileAsync(path);
                     menu.Items.Add(item);
                 }
                 menu.Items.Add(new Separator());
@@ -728,13 +724,12 @@ namespace nfo_viewer
 
             foreach (string path in recent)
             {
-                string captured = path;
                 var item = new MenuItem
                 {
                     Header = Path.GetFileName(path).Replace("_", "__"),
                     ToolTip = path
                 };
-                item.Click += async (_, _) => await LoadFileAsync(captured);
+                item.Click += async (_, _) => await LoadFileAsync(path);
                 RecentMenuItem.Items.Add(item);
             }
 
@@ -814,7 +809,6 @@ namespace nfo_viewer
             }
 
             await LoadFileAsync(path);
-            return;
         }
 
         /// <summary>Resets the non-visible file state cleared by <see cref="ClearView"/>.</summary>
@@ -1401,7 +1395,7 @@ namespace nfo_viewer
                     if (loaded == null) loaded = defaults;
                     // Reads at most 50 MiB; a larger source raises ArtSource.TooLargeException,
                     // whose limit is shown in megabytes below.
-                    ArtDocument result = ArtDocumentLoader.Decode(source.Read(cts.Token, 50L * 1024 * 1024), source.Extension, loaded.Encoding, loaded.Width, cts.Token);
+                    ArtDocument result = ArtDocumentLoader.Decode(source.Read(cts.Token, ArtSource.MaxFileBytes), source.Extension, loaded.Encoding, loaded.Width, cts.Token);
                     return (result, loaded);
                 }, cts.Token);
                 // Results are applied only if this is still the latest load and it was not
@@ -1701,7 +1695,7 @@ namespace nfo_viewer
         {
             // Cancels the previous render and captures the new sequence number before any await.
             CancelPixelRender();
-            int token = _pixelSequence;
+            int sequence = _pixelSequence;
             var document = _document;
             if (document == null) { PixelImage.Source = null; GlowImage.Source = null; return; }
 
@@ -1717,7 +1711,7 @@ namespace nfo_viewer
                     cts.Token);
                 // Results are discarded when a newer render started, this one was cancelled, or
                 // playback took the image over.
-                if (token != _pixelSequence || cts.IsCancellationRequested || _player.IsActive) return;
+                if (sequence != _pixelSequence || cts.IsCancellationRequested || _player.IsActive) return;
 
                 PixelImage.Source = bitmap;
                 GlowImage.Source = bitmap; // same frame, blurred: the CRT phosphor halo feeds on it
@@ -1729,13 +1723,13 @@ namespace nfo_viewer
             {
                 // A raster too large to build falls back to the text view without changing the
                 // saved preference.
-                if (token != _pixelSequence) return;
+                if (sequence != _pixelSequence) return;
                 UpdateStatus(Localization.Get("StatusPixelTooLarge"));
                 SetViewMode(ViewMode.Text, persistDefault: false);
             }
             catch (Exception ex)
             {
-                if (token == _pixelSequence) UpdateStatus(Localization.Format("StatusError", ex.Message));
+                if (sequence == _pixelSequence) UpdateStatus(Localization.Format("StatusError", ex.Message));
             }
             finally
             {
@@ -2239,7 +2233,7 @@ namespace nfo_viewer
             var panel = new StackPanel { Margin = new Thickness(18) };
             panel.Children.Add(new TextBlock
             {
-                Text = Localization.Format("WidthPrompt", GalleryMaxFiles),
+                Text = Localization.Format("WidthPrompt", AnsiDocumentRenderer.MaxWidth),
                 TextWrapping = TextWrapping.Wrap
             });
             var input = new TextBox
@@ -2393,8 +2387,7 @@ namespace nfo_viewer
             foreach (var theme in ThemeManager.All)
             {
                 var item = new MenuItem { Tag = theme };
-                ThemeInfo captured = theme;
-                item.Click += (_, _) => SetTheme(captured);
+                item.Click += (_, _) => SetTheme(theme);
                 ThemeMenu.Items.Add(item);
             }
         }
@@ -2427,8 +2420,7 @@ namespace nfo_viewer
             foreach (BitmapFont font in BitmapFonts.All)
             {
                 var item = new MenuItem { Tag = font };
-                BitmapFont captured = font;
-                item.Click += (_, _) => { _fontOverride = captured; PixelOptionsChanged(); };
+                item.Click += (_, _) => { _fontOverride = font; PixelOptionsChanged(); };
                 FontMenu.Items.Add(item);
             }
             RefreshViewControls();
