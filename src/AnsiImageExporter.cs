@@ -18,7 +18,7 @@ namespace nfo_viewer;
 /// </summary>
 internal static class AnsiImageExporter
 {
-    public const long MaxPixels = 40_000_000; // ~160 MB: a guard, not a real ceiling
+    public const long MaxPixels = PixelRasterizer.MaxPixels; // ~160 MB: a guard, not a real ceiling
 
     private const double Dpi = 96.0;
 
